@@ -221,9 +221,9 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 
 		private static bool IsSameOrBelow(string name, string target)
 		{
-			target = target.Trim().TrimEnd('.');
-			return target.Length > 0 && (string.Equals(name, target, StringComparison.OrdinalIgnoreCase)
-				|| name.EndsWith("." + target, StringComparison.OrdinalIgnoreCase));
+			target = target.TrimEnd('.');
+			return string.Equals(name, target, StringComparison.OrdinalIgnoreCase)
+				|| name.EndsWith("." + target, StringComparison.OrdinalIgnoreCase);
 		}
 
 		private static async Task<byte[]> QueryUdpAsync(IPEndPoint upstream, byte[] query)
