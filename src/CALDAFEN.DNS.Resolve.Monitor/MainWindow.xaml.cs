@@ -162,7 +162,16 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 						_lastDnsInterfaceName = selectedIface.Name;
 						_vm.Logs.Add($"DNS установлен 127.0.0.1 для '{_lastDnsInterfaceName}'");
 
-						_dnsProxy.Start();
+						try
+						{
+							_dnsProxy.Start();
+						}
+						catch
+						{
+							// Give the interface its DNS back before the error is logged below
+							this.StopDnsProxyButton_Click(sender, e);
+							throw;
+						}
 						_vm.Logs.Add("DNS Прокси запущен UDP 53 (requires admin and firewall rule)");
 
 						// Now flush DNS cache to ensure clean state
