@@ -89,7 +89,7 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 					_dnsProxy.Stop();
 					if (!string.IsNullOrWhiteSpace(_lastDnsInterfaceName))
 					{
-						var psi = new System.Diagnostics.ProcessStartInfo
+						var psi = new ProcessStartInfo
 						{
 							FileName = "netsh",
 							Arguments = $"interface ip set dns name=\"{NetshName(_lastDnsInterfaceName)}\" source=dhcp",
@@ -98,7 +98,7 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 							RedirectStandardError = true,
 							CreateNoWindow = true
 						};
-						using var p = System.Diagnostics.Process.Start(psi)!;
+						using var p = Process.Start(psi)!;
 						p.WaitForExit(5000);
 					}
 				}
@@ -133,8 +133,7 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 			if (selectedIface == null)
 			{
 				var picker = new InterfaceSelectionWindow();
-				var res = picker.ShowDialog();
-				if (res == true && picker.Selected != null)
+				if (picker.ShowDialog() == true && picker.Selected != null)
 				{
 					selectedIface = picker.Selected;
 				}
@@ -144,7 +143,7 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 			{
 				try
 				{
-					var psi = new System.Diagnostics.ProcessStartInfo
+					var psi = new ProcessStartInfo
 					{
 						FileName = "netsh",
 						Arguments = $"interface ip set dns name=\"{NetshName(selectedIface.Name)}\" source=static addr=127.0.0.1 register=primary",
@@ -153,7 +152,7 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 						RedirectStandardError = true,
 						CreateNoWindow = true
 					};
-					using var p = System.Diagnostics.Process.Start(psi)!;
+					using var p = Process.Start(psi)!;
 					p.WaitForExit(5000);
 					var stdout = p.StandardOutput.ReadToEnd();
 					var stderr = p.StandardError.ReadToEnd();
@@ -177,7 +176,7 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 						// Now flush DNS cache to ensure clean state
 						try
 						{
-							var psi2 = new System.Diagnostics.ProcessStartInfo
+							var psi2 = new ProcessStartInfo
 							{
 								FileName = "ipconfig",
 								Arguments = "/flushdns",
@@ -186,7 +185,7 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 								RedirectStandardError = true,
 								CreateNoWindow = true
 							};
-							using var p2 = System.Diagnostics.Process.Start(psi2)!;
+							using var p2 = Process.Start(psi2)!;
 							p2.WaitForExit(5000);
 							var stdout2 = p2.StandardOutput.ReadToEnd();
 							var stderr2 = p2.StandardError.ReadToEnd();
@@ -226,7 +225,7 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 			{
 				if (!string.IsNullOrWhiteSpace(_lastDnsInterfaceName))
 				{
-					var psi = new System.Diagnostics.ProcessStartInfo
+					var psi = new ProcessStartInfo
 					{
 						FileName = "netsh",
 						Arguments = $"interface ip set dns name=\"{NetshName(_lastDnsInterfaceName)}\" source=dhcp",
@@ -235,7 +234,7 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 						RedirectStandardError = true,
 						CreateNoWindow = true
 					};
-					using var p = System.Diagnostics.Process.Start(psi)!;
+					using var p = Process.Start(psi)!;
 					p.WaitForExit(5000);
 					var stdout = p.StandardOutput.ReadToEnd();
 					var stderr = p.StandardError.ReadToEnd();
