@@ -38,7 +38,7 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 					return;
 				}
 
-				this._proxy.DohUrl = (this.DohUrlText.Text?.Trim()) ?? string.Empty;
+				this._proxy.DohUrl = this.DohUrlText.Text?.Trim() ?? string.Empty;
 				this._proxy.DohOnlyForTargets = this.DohOnlyForTargetsCheck.IsChecked == true;
 
 				var targetLines = this.TargetsText.Text
@@ -46,7 +46,7 @@ namespace CALDAFEN.DNS.Resolve.Monitor
 					.Select(s => s.Trim())
 					.Where(s => !string.IsNullOrWhiteSpace(s))
 					.ToArray();
-				this._proxy.SetTargets(targetLines!);
+				this._proxy.SetTargets(targetLines);
 				this.DialogResult = true;
 				this.Close();
 			}
